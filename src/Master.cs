@@ -1402,7 +1402,7 @@ public class Master : MonoBehaviour
         }
 
 
-        if (p.type == Potion.Type.HPGain)
+        if (p.type == Potion.Type.Health)
         {
             // effectAmount is a percent of max. Potions skip the regen-timer adjustment that
             // passive regen uses.
@@ -3495,7 +3495,7 @@ public class Master : MonoBehaviour
 
     public void BuyProduct(InAppPurchase iap)
     {
-        if (iap.type == InAppPurchase.Type.GoldToken)
+        if (iap.type == InAppPurchase.Type.Gold)
         {
             // A gold token is worth amount times one stage's reward at the player's level.
             double stageGold = GetGoldRewardForStage(level) * iap.amount;

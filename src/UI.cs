@@ -485,9 +485,9 @@ public class UI : MonoBehaviour
             rt.anchoredPosition = new Vector2(0, -shopEntryHeight/2 - shopEntryHeight * i);
 
             inv.image.sprite = currentPotion.image;
-            inv.image.color = currentPotion.type == WeaponCrafter.Potion.Type.Healing ? Color.red : Color.yellow;
+            inv.image.color = currentPotion.type == WeaponCrafter.Potion.Type.Health ? Color.red : Color.yellow;
             inv.nameText.text = currentPotion.name;
-            inv.descriptionText.text = "Instantly restores " + currentPotion.effectAmount + "% of maximum" + (currentPotion.type                == WeaponCrafter.Potion.Type.Healing ? " health."                                                         : " energy.");
+            inv.descriptionText.text = "Instantly restores " + currentPotion.effectAmount + "% of maximum" + (currentPotion.type                == WeaponCrafter.Potion.Type.Health ? " health."                                                         : " energy.");
             inv.equipButton.onClick.AddListener(delegate
             {
                 master.BuyItem(currentPotion);
@@ -1099,9 +1099,9 @@ public class UI : MonoBehaviour
             rt.anchoredPosition = new Vector2(0, -itemInvHeight / 2 - itemInvHeight * i);
 
             inv.image.sprite = currentPotion.image;
-            inv.image.color = currentPotion.type == WeaponCrafter.Potion.Type.Healing ? Color.red : Color.yellow;
+            inv.image.color = currentPotion.type == WeaponCrafter.Potion.Type.Health ? Color.red : Color.yellow;
             inv.nameText.text = currentPotion.name + " x" + master.potionInventory[currentPotion];
-            inv.descriptionText.text = "Instantly restores " + currentPotion.effectAmount + "% of maximum" + (currentPotion.type == WeaponCrafter.Potion.Type.Healing ? " health." : " energy.");
+            inv.descriptionText.text = "Instantly restores " + currentPotion.effectAmount + "% of maximum" + (currentPotion.type == WeaponCrafter.Potion.Type.Health ? " health." : " energy.");
             inv.equipButton.onClick.AddListener(delegate
             {
                 master.UsePotion(currentPotion);
