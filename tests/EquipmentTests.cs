@@ -1,0 +1,130 @@
+using System.Collections.Generic;
+using System.Linq;
+using WeaponCrafter;
+using Xunit;
+
+public class EquipmentTests
+{
+	static Play Rich()
+	{
+		Play p = Play.Skipped();
+		p.master.AddOre(p.master.GetOreByName("Coal"), 500);
+		p.master.AddOre(p.master.GetOreByName("Tin"), 500);
+		p.master.AddGold(1e5);
+		p.Do("tap F");
+		return p;
+	}
+
+	[Fact]
+	public void EquippingAndUnequippingAWeaponAndArmor()
+	{
+		using (Play p = Play.Skipped())
+		{
+			p.Do("tap F", "tap FI", "tap Short Sword > Equip");
+			Assert.Equal("Good Short Sword", p.master.weaponSlot.name);
+			p.Do("tap Short Sword > Unequip");
+			Assert.Null(p.master.weaponSlot);
+			Assert.Contains("[Equip]", p.host.Show());
+			p.Do("tap Short Sword > Equip", "tap Armor", "tap Chain Mail > Equip");
+			Assert.Equal("Good Chain Mail", p.master.armorSlot.name);
+			p.Do("tap Chain Mail > Unequip");
+			Assert.Null(p.master.armorSlot);
+		}
+	}
+
+	[Fact]
+	public void APickaxeShortensOreCooldownsWhileEquipped()
+	{
+		using (Play p = Rich())
+		{
+			p.Do("tap Utility", "tap Pickaxe > Craft");
+			p.Forge();
+			float cut = p.master.pickAxeSlot.effect / 100f;
+			Assert.Equal(10 - 10 * cut, p.master.GetOreByName("Coal").currentTime, 3);
+			p.Do("tap Pickaxe > Unequip");
+			Assert.Null(p.master.pickAxeSlot);
+			Assert.Equal(10, p.master.GetOreByName("Coal").currentTime);
+			p.Do("tap M");
+			Assert.Contains("descriptionText: Cooldown: 10.0 seconds.", p.host.Show());
+		}
+	}
+
+	[Fact]
+	public void EnchantingAWeaponByTracingFiveSquiggles()
+	{
+		using (Play p = Rich())
+		{
+			p.Do("tap Wand > Craft");
+			p.Forge();
+			p.Do("tap Wand > Modify", "tap Enchant", "tap Thunder Shock > Craft");
+			Assert.True(p.ui.enchant.activeSelf);
+			Assert.Equal(1, p.master.GetEnchantMaterialByName("Catalyst").amountOwned);
+			Assert.Equal(0, p.master.GetEnchantMaterialByName("Blue Orb").amountOwned);
+			for (int i = 0; i < 5; i++) p.Trace();
+			Assert.False(p.ui.enchant.activeSelf);
+			Assert.Equal("Thunder Shock", p.master.weaponSlot.enchants.Single().name);
+			Assert.Contains(p.ui.fadeMessageBox.messageText.text, new[] { "Enchanted " + p.master.weaponSlot.name + "!" });
+
+			p.Do("tap Wand > Modify", "tap Enchant", "tap Thunder Shock > Craft");
+			Assert.Equal("You lack the required materials for this enchant.", p.ui.fadeMessageBox.messageText.text);
+			p.Do("tap Short Sword > Modify", "tap Enchant");
+			Assert.Equal("No more enchant slots left on this weapon.", p.ui.fadeMessageBox.messageText.text);
+		}
+	}
+
+	[Fact]
+	public void ATraceIsGradedByHowCloseItFollowsTheLine()
+	{
+		using (Play p = Rich())
+		{
+			p.Do("tap Wand > Craft");
+			p.Forge();
+			p.Do("tap Wand > Modify", "tap Enchant", "tap Rock Slide > Craft");
+			p.Trace();
+			Assert.Contains(p.ui.fadeMessageBox.messageText.text, new[] { "Perfect!", "Great!" });
+			p.Do("press 100 100", "move 400 100", "move 700 100", "release");
+			Assert.Contains(p.ui.fadeMessageBox.messageText.text, new[] { "Bad!", "Try harder!" });
+		}
+	}
+
+	[Fact]
+	public void SharpeningAWeaponWithAWeaponSharpener()
+	{
+		using (Play p = Rich())
+		{
+			p.Do("tap Utility", "tap Weapon Sharpener > Craft");
+			p.Forge();
+			p.Do("tap Weapon Sharpener > Use/Modify", "tap Sharpen Weapon", "select weaponSharpenPickDD 0", "tap OK");
+			Assert.True(p.ui.shortSwordRect.gameObject.activeSelf);
+			Assert.Contains("sharpTimeText: 10.0 sec.", p.host.Show());
+			p.Do("press shortSwordRect");
+			UnityEngine.Vector2 centre = p.ui.shortSwordRect.position;
+			for (int i = 0; i < 100; i++) p.Do("move " + (centre.x + (i % 2 == 0 ? 120 : -120)) + " " + centre.y);
+			p.Do("release", "wait 8");
+			Assert.Equal("Weapon sharpened!", p.ui.fadeMessageBox.messageText.text);
+			Weapon sword = p.master.weaponInventory[0];
+			Assert.True(sword.currentSharpeningEffect > 0.1f);
+			p.Do("tap Weapons");
+			Assert.Contains("Sharpened: ", p.host.Show());
+		}
+	}
+
+	[Fact]
+	public void RecyclingAfterTheWarningGivesBackOreAndGoldAndEmptiesTheSlot()
+	{
+		using (Play p = Play.Skipped())
+		{
+			p.Do("tap F", "tap FI", "tap Armor", "tap Chain Mail > Equip", "tap Chain Mail > Modify", "tap Recycle");
+			Assert.StartsWith("Are you sure you want to recycle Good Chain Mail?", p.ui.notificationBox.mainText.text);
+			double gold;
+			Dictionary<Ore, long> spent = p.master.GetTotalSpentOnEquipment(p.master.armorSlot, out gold);
+			p.Do("tap Yes");
+			Assert.Null(p.master.armorSlot);
+			Assert.Empty(p.master.armorInventory);
+			Assert.Contains("nameText: No armor yet!", p.host.Show());
+			Assert.Equal(spent[p.master.GetOreByName("Coal")] / 4, p.master.GetOreByName("Coal").amountOwned);
+			Assert.Equal(spent[p.master.GetOreByName("Tin")] / 4, p.master.GetOreByName("Tin").amountOwned);
+			Assert.Equal(gold / 6, p.master.gold);
+		}
+	}
+}
