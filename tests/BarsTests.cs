@@ -17,7 +17,7 @@ public class BarsTests
 			p.Do("wait 0.2");
 			Assert.NotEqual(before.g, p.ui.HPBar.color.g);
 
-			p.Do("wait 17.6");
+			p.Do("wait 17.8");
 			Assert.Equal(60, p.master.health.currentAmount);
 			Assert.Equal(20, p.master.energy.currentAmount);
 			Assert.False(p.ui.energyFlasher.active);

@@ -63,7 +63,7 @@ public class EquipmentTests
 			for (int i = 0; i < 5; i++) p.Trace();
 			Assert.False(p.ui.enchant.activeSelf);
 			Assert.Equal("Thunder Shock", p.master.weaponSlot.enchants.Single().name);
-			Assert.Contains(p.ui.fadeMessageBox.messageText.text, new[] { "Enchanted " + p.master.weaponSlot.name + "!" });
+			Assert.Equal("Enchanted " + p.master.weaponSlot.name + "!", p.ui.fadeMessageBox.messageText.text);
 
 			p.Do("tap Wand > Modify", "tap Enchant", "tap Thunder Shock > Craft");
 			Assert.Equal("You lack the required materials for this enchant.", p.ui.fadeMessageBox.messageText.text);

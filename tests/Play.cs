@@ -79,7 +79,7 @@ public class Play : IDisposable
 		for (int i = 1; i < points.Count; i++)
 		{
 			Vector2 from = points[i - 1], to = points[i];
-			int steps = Mathf.CeilToInt(Vector2.Distance(from, to) / 10);
+			int steps = Mathf.CeilToInt(Vector2.Distance(from, to) / 5);
 			for (int s = 1; s <= steps; s++) Do("move " + Xy(origin + from + (to - from) * ((float)s / steps)));
 		}
 		Do("release");
