@@ -95,31 +95,10 @@ public static class Scenes
 		Put(ui, "statsText", hud, 500, 200);
 		Put(ui, "BG", canvas, 1080, 1920);
 
-		MakeButton("M", canvas, "M", delegate
-		{
-			ui.ClickMainButton("min");
-			ui.minePanel.SetActive(true);
-			master.ProgressTutorialOnState("MineMenu");
-		});
-		MakeButton("F", canvas, "F", delegate
-		{
-			ui.ClickMainButton("for");
-			ui.minePanel.SetActive(false);
-			master.ProgressTutorialOnState("ForgeMenu");
-			master.ProgressTutorialOnState("ForgeMenuAfterBattle");
-		});
-		MakeButton("S", canvas, "S", delegate
-		{
-			ui.ClickMainButton("sho");
-			ui.minePanel.SetActive(false);
-			master.ProgressTutorialOnState("ShopMenu");
-		});
-		MakeButton("B", canvas, "B", delegate
-		{
-			ui.ClickMainButton("bat");
-			ui.minePanel.SetActive(false);
-			master.ProgressTutorialOnState("BattleMenu");
-		});
+		MainButton(canvas, "M", "min", "MineMenu");
+		MainButton(canvas, "F", "for", "ForgeMenu", "ForgeMenuAfterBattle");
+		MainButton(canvas, "S", "sho", "ShopMenu");
+		MainButton(canvas, "B", "bat", "BattleMenu");
 		MakeButton("save", hud, "Save", master.ForceSave);
 		MakeButton("quit", hud, "Save & Quit", master.SaveAndQuit);
 		MakeButton("stats", hud, "Stats", ui.UpdateStatsText);
@@ -157,25 +136,19 @@ public static class Scenes
 			MakeButton("Utility", tabs, "Utility", delegate { ui.SwitchRecipeContent("uti"); });
 		}
 
-		Put(ui, "recipeScroll", page, 1080, 1000);
-		ui.recipeScroll.content = Put(ui, "weaponsRecipeContent", ui.recipeScroll.transform, 1000, 1000).GetComponent<RectTransform>();
-		Put(ui, "armorRecipeContent", ui.recipeScroll.transform, 1000, 1000, false);
-		Put(ui, "utilityRecipeContent", ui.recipeScroll.transform, 1000, 1000, false);
-		Put(ui, "forgeInvScroll", page, 1080, 1000, false);
-		ui.forgeInvScroll.content = Put(ui, "weaponsInvContent", ui.forgeInvScroll.transform, 1000, 1000).GetComponent<RectTransform>();
-		Put(ui, "armorInvContent", ui.forgeInvScroll.transform, 1000, 1000, false);
-		Put(ui, "utilityInvContent", ui.forgeInvScroll.transform, 1000, 1000, false);
+		Scroll(page, "recipeScroll", true, "weaponsRecipeContent", "armorRecipeContent", "utilityRecipeContent");
+		Scroll(page, "forgeInvScroll", false, "weaponsInvContent", "armorInvContent", "utilityInvContent");
 		ui.recipeEntryHeight = 200;
 		ui.equipmentEntryHeight = 200;
 
 		ui.inventoryButton = MakeButton("FI", page, "FI", delegate
 		{
-			ShowForgeInventory(true);
+			ShowInventory(true, ui.forgeInvScroll, ui.forgeInventoryButtons, ui.craftButton, ui.recipeScroll, ui.forgeRecipeButtons, ui.inventoryButton);
 			master.ProgressTutorialOnState("EquipmentInventory");
 		}).gameObject;
 		ui.craftButton = MakeButton("craftButton", page, "Recipes", delegate
 		{
-			ShowForgeInventory(false);
+			ShowInventory(false, ui.forgeInvScroll, ui.forgeInventoryButtons, ui.craftButton, ui.recipeScroll, ui.forgeRecipeButtons, ui.inventoryButton);
 			master.ProgressTutorialOnState("CraftList");
 		}).gameObject;
 		ui.craftButton.SetActive(false);
@@ -221,22 +194,20 @@ public static class Scenes
 		MakeButton("Potions", inventoryTabs, "Potions", delegate { ui.SwitchShopContent("pot"); });
 		MakeButton("Materials", inventoryTabs, "Materials", delegate { ui.SwitchShopContent("mat"); });
 
-		Put(ui, "shopBuyScroll", page, 1080, 1000);
-		ui.shopBuyScroll.content = Put(ui, "buyPotionsContent", ui.shopBuyScroll.transform, 1000, 1000).GetComponent<RectTransform>();
-		Put(ui, "buyMaterialsContent", ui.shopBuyScroll.transform, 1000, 1000, false);
-		Put(ui, "cashShopContent", ui.shopBuyScroll.transform, 1000, 1000, false);
-		Put(ui, "shopInvScroll", page, 1080, 1000, false);
-		ui.shopInvScroll.content = Put(ui, "potionInvContent", ui.shopInvScroll.transform, 1000, 1000).GetComponent<RectTransform>();
-		Put(ui, "materialInvContent", ui.shopInvScroll.transform, 1000, 1000, false);
+		Scroll(page, "shopBuyScroll", true, "buyPotionsContent", "buyMaterialsContent", "cashShopContent");
+		Scroll(page, "shopInvScroll", false, "potionInvContent", "materialInvContent");
 		ui.shopEntryHeight = 200;
 		ui.itemInvHeight = 200;
 
 		ui.itemInvButton = MakeButton("SI", page, "SI", delegate
 		{
-			ShowShopInventory(true);
+			ShowInventory(true, ui.shopInvScroll, ui.shopInvButtons, ui.buyItemsButton, ui.shopBuyScroll, ui.shopBuyButtons, ui.itemInvButton);
 			master.ProgressTutorialOnState("ItemInventory");
 		}).gameObject;
-		ui.buyItemsButton = MakeButton("buyItemsButton", page, "Buy Items", delegate { ShowShopInventory(false); }).gameObject;
+		ui.buyItemsButton = MakeButton("buyItemsButton", page, "Buy Items", delegate
+		{
+			ShowInventory(false, ui.shopInvScroll, ui.shopInvButtons, ui.buyItemsButton, ui.shopBuyScroll, ui.shopBuyButtons, ui.itemInvButton);
+		}).gameObject;
 		ui.buyItemsButton.SetActive(false);
 	}
 
@@ -388,24 +359,29 @@ public static class Scenes
 		{ "TutorialEnd", "That's all. Good luck!" },
 	};
 
-	static void ShowForgeInventory(bool show)
+	/// <summary>M, F, S and B: the page, the mine panel shown only on its own page, and the tutorial's step.</summary>
+	static void MainButton(Transform canvas, string name, string page, params string[] tutorialStates)
 	{
-		ui.forgeInvScroll.gameObject.SetActive(show);
-		ui.forgeInventoryButtons.SetActive(show);
-		ui.recipeScroll.gameObject.SetActive(!show);
-		ui.forgeRecipeButtons.SetActive(!show);
-		ui.inventoryButton.SetActive(!show);
-		ui.craftButton.SetActive(show);
+		MakeButton(name, canvas, name, delegate
+		{
+			ui.ClickMainButton(page);
+			ui.minePanel.SetActive(page == "min");
+			foreach (string state in tutorialStates)
+			{
+				master.ProgressTutorialOnState(state);
+			}
+		});
 	}
 
-	static void ShowShopInventory(bool show)
+	/// <summary>The FI and SI buttons and their way back: an inventory and its tabs in place of the lists.</summary>
+	static void ShowInventory(bool show, ScrollRect inventory, GameObject inventoryTabs, GameObject backButton, ScrollRect lists, GameObject listTabs, GameObject inventoryButton)
 	{
-		ui.shopInvScroll.gameObject.SetActive(show);
-		ui.shopInvButtons.SetActive(show);
-		ui.shopBuyScroll.gameObject.SetActive(!show);
-		ui.shopBuyButtons.SetActive(!show);
-		ui.itemInvButton.SetActive(!show);
-		ui.buyItemsButton.SetActive(show);
+		inventory.gameObject.SetActive(show);
+		inventoryTabs.SetActive(show);
+		backButton.SetActive(show);
+		lists.gameObject.SetActive(!show);
+		listTabs.SetActive(!show);
+		inventoryButton.SetActive(!show);
 	}
 
 	#region Data
@@ -492,6 +468,17 @@ public static class Scenes
 			f.SetValue(owner, go.AddComponent(type));
 		}
 		return go;
+	}
+
+	/// <summary>A scroll view named after its field, holding the contents named; the first one shows.</summary>
+	static void Scroll(Transform page, string field, bool active, params string[] contents)
+	{
+		ScrollRect view = Put(ui, field, page, 1080, 1000, active).GetComponent<ScrollRect>();
+		for (int i = 0; i < contents.Length; i++)
+		{
+			GameObject content = Put(ui, contents[i], view.transform, 1000, 1000, i == 0);
+			if (i == 0) view.content = (RectTransform)content.transform;
+		}
 	}
 
 	static Text Label(string name, Transform parent, string text)

@@ -5,16 +5,6 @@ using Xunit;
 
 public class EquipmentTests
 {
-	static Play Rich()
-	{
-		Play p = Play.Skipped();
-		p.master.AddOre(p.master.GetOreByName("Coal"), 500);
-		p.master.AddOre(p.master.GetOreByName("Tin"), 500);
-		p.master.AddGold(1e5);
-		p.Do("tap F");
-		return p;
-	}
-
 	[Fact]
 	public void EquippingAndUnequippingAWeaponAndArmor()
 	{
@@ -35,7 +25,7 @@ public class EquipmentTests
 	[Fact]
 	public void APickaxeShortensOreCooldownsWhileEquipped()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.Do("tap Utility", "tap Pickaxe > Craft");
 			p.Forge();
@@ -52,7 +42,7 @@ public class EquipmentTests
 	[Fact]
 	public void EnchantingAWeaponByTracingFiveSquiggles()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.Do("tap Wand > Craft");
 			p.Forge();
@@ -75,7 +65,7 @@ public class EquipmentTests
 	[Fact]
 	public void ATraceIsGradedByHowCloseItFollowsTheLine()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.Do("tap Wand > Craft");
 			p.Forge();
@@ -90,7 +80,7 @@ public class EquipmentTests
 	[Fact]
 	public void SharpeningAWeaponWithAWeaponSharpener()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.Do("tap Utility", "tap Weapon Sharpener > Craft");
 			p.Forge();

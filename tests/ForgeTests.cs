@@ -4,20 +4,10 @@ public class ForgeTests
 {
 	static readonly string[] goodQualities = { "Excellent", "Pristine", "Perfect", "Godly" };
 
-	static Play Rich()
-	{
-		Play p = Play.Skipped();
-		p.master.AddOre(p.master.GetOreByName("Coal"), 500);
-		p.master.AddOre(p.master.GetOreByName("Tin"), 500);
-		p.master.AddGold(1e5);
-		p.Do("tap F");
-		return p;
-	}
-
 	[Fact]
 	public void ForgingANewWeaponTakesItsCostAndEquipsItIntoAnEmptySlot()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.Do("tap Dagger > Craft");
 			Assert.True(p.ui.forge.activeSelf);
@@ -36,7 +26,7 @@ public class ForgeTests
 	[Fact]
 	public void ForgingArmorAndAPickaxeEquipsThem()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.Do("tap Armor", "tap Leather Armor > Craft");
 			p.Forge();
@@ -70,7 +60,7 @@ public class ForgeTests
 	[Fact]
 	public void AColdForgeOrAMissedStrikeAddsNothing()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.Do("tap Dagger > Craft", "tap Anvil", "tap Anvil");
 			Assert.Equal(0, p.master.currentForgeCompletion);
@@ -84,7 +74,7 @@ public class ForgeTests
 	[Fact]
 	public void UpgradingTakesOreAndGoldAndRaisesTheLevel()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.Do("tap FI", "tap Short Sword > Modify");
 			Assert.True(p.ui.equipmentActionBox.gameObject.activeSelf);
@@ -102,7 +92,7 @@ public class ForgeTests
 	[Fact]
 	public void UpgradesStopAtPlusTen()
 	{
-		using (Play p = Rich())
+		using (Play p = Play.Rich())
 		{
 			p.master.weaponInventory[0].level = 10;
 			p.Do("tap FI", "tap Short Sword > Modify", "tap Upgrade");

@@ -42,6 +42,17 @@ public class Play : IDisposable
 		return p;
 	}
 
+	/// <summary>A game past the tutorial, on the forge page, with ore and gold to spare.</summary>
+	public static Play Rich()
+	{
+		Play p = Skipped();
+		p.master.AddOre(p.master.GetOreByName("Coal"), 500);
+		p.master.AddOre(p.master.GetOreByName("Tin"), 500);
+		p.master.AddGold(1e5);
+		p.Do("tap F");
+		return p;
+	}
+
 	public void Mine(string ore)
 	{
 		Do("tap " + ore + " > Mine");
