@@ -63,7 +63,7 @@ public class SaveManager : MonoBehaviour {
 				return (PlayerData)serializer.Deserialize(stream);
 			}
 		}
-		catch (System.InvalidOperationException)
+		catch (System.Exception)
 		{
 			return null;
 		}
