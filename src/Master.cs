@@ -2743,6 +2743,7 @@ public class Master : MonoBehaviour
             {
                 w.level += 1;
                 w.power += w.basePower * 0.15f;
+                LevelUpEnchantsByOne(w, 1);
             }
 
             ui.RefreshSpecificWeapon(w);
@@ -3034,7 +3035,7 @@ public class Master : MonoBehaviour
                             break;
                         }
                     }
-                    else if (firstPointIndex <= 0)
+                    else if (firstPointIndex < 0)
                     {
                         break;
                     }
@@ -3268,16 +3269,16 @@ public class Master : MonoBehaviour
 
     private Enchant GetFinalEnchant(Weapon w)
     {
-        // accuracy is computed here but not used in the power formula below.
-        float accuracy = currentEnchantTotal / 18f;
+        // A total of 18 or more counts as full accuracy.
+        float accuracy = Math.Min(currentEnchantTotal / 18f, 1f);
 
         if (inTutorial)
         {
             accuracy = 1;
         }
 
-        double basePower = currentEnchant.basePower * Math.Pow(2, w.craftLevel);
-        // Example: enchant base 2 at craft level 3 gives 16. At level 2 with quality 1 that
+        double basePower = currentEnchant.basePower * Math.Pow(2, w.craftLevel) * accuracy;
+        // Example: enchant base 2 at craft level 3 with full accuracy gives 16. At level 2 with quality 1 that
         // becomes 16 * 1.3 = 20.8.
         double power = basePower * ((1 + w.level * 0.15f) * w.qualityMultiplier);
 

@@ -1318,6 +1318,7 @@ public class UI : MonoBehaviour
             {
                 master.EquipWeapon(currentWeapon);
             });
+            inv.equipButton.gameObject.GetComponentInChildren<Text>().text = master.weaponSlot == currentWeapon ? "Unequip" : "Equip";
 
             weaponInvEntries.Add(currentWeapon, inv);
         }
@@ -1354,8 +1355,7 @@ public class UI : MonoBehaviour
         double bonus = Math.Round(master.GetExtraPower(weapon, pow), 0);
         inv.descriptionText.text = "Power: " + pow.MakeString() + (bonus > 0 ? " (+" + bonus.MakeString() + ")" : string.Empty) + "\nWeight: " + weapon.weight.ToString("n1") + "\nEnchant Slots: " + weapon.enchantSlots;
 
-        // The label is recomputed here because it depends on which weapon is in the slot. A full
-        // RefreshWeapons keeps the prefab's own label.
+        // The label is recomputed here because it depends on which weapon is in the slot.
         inv.equipButton.gameObject.GetComponentInChildren<Text>().text = master.weaponSlot == weapon ? "Unequip" : "Equip";
 
         inv.craftLevelText.text = "cLvl: " + weapon.craftLevel;
@@ -1451,6 +1451,7 @@ public class UI : MonoBehaviour
             {
                 master.EquipArmor(currentArmor);
             });
+            inv.equipButton.gameObject.GetComponentInChildren<Text>().text = master.armorSlot == currentArmor ? "Unequip" : "Equip";
 
             armorInvEntries.Add(currentArmor, inv);
         }
@@ -1528,6 +1529,7 @@ public class UI : MonoBehaviour
                 {
                     master.EquipUtility(currentUtility);
                 });
+                inv.equipButton.gameObject.GetComponentInChildren<Text>().text = master.pickAxeSlot == currentUtility ? "Unequip" : "Equip";
             }
 
             if (currentUtility.name.Contains("Weapon Sharpener"))
@@ -1821,7 +1823,7 @@ public class UI : MonoBehaviour
     public void UpdateSpecificOreTime(WeaponCrafter.Ore ore)
     {
         OreEntry entry = oreEntries[ore];
-        entry.descriptionText.text = "Cooldown: " + ore.currentTime.ToString("n1") + " seconds.";
+        entry.descriptionText.text = "Cooldown: " + ore.currentTime.ToString("n1") + " seconds.\nEnergy: " + ore.energyCost;
     }
 
     /// <summary>
@@ -2719,7 +2721,11 @@ public class UI : MonoBehaviour
     public void UpdateEnchantCDFill(WeaponCrafter.Enchant e)
     {
         // Fill grows from 0 toward 1 as the cooldown elapses. A zero cooldown divides by zero.
-        enchantButtons[e].fill.fillAmount = e.timeSinceLast/e.cooldown;
+        // An enchant whose button is not shown keeps cooling down with no fill to update.
+        if (enchantButtons.ContainsKey(e))
+        {
+            enchantButtons[e].fill.fillAmount = e.timeSinceLast/e.cooldown;
+        }
     }
     
     public Vector2 GetRandomPointOnRectTransform(RectTransform rectTransform, float padding)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine;
 using WeaponCrafter;
 using Xunit;
 
@@ -35,7 +36,7 @@ public class EquipmentTests
 			Assert.Null(p.master.pickAxeSlot);
 			Assert.Equal(10, p.master.GetOreByName("Coal").currentTime);
 			p.Do("tap M");
-			Assert.Contains("descriptionText: Cooldown: 10.0 seconds.", p.host.Show());
+			Assert.Contains("descriptionText: Cooldown: 10.0 seconds. Energy: 1", p.host.Show());
 		}
 	}
 
@@ -74,6 +75,67 @@ public class EquipmentTests
 			Assert.Contains(p.ui.fadeMessageBox.messageText.text, new[] { "Perfect!", "Great!" });
 			p.Do("press 100 100", "move 400 100", "move 700 100", "release");
 			Assert.Contains(p.ui.fadeMessageBox.messageText.text, new[] { "Bad!", "Try harder!" });
+		}
+	}
+
+	[Fact]
+	public void APoorTraceGivesAWeakerEnchantThanACloseOne()
+	{
+		using (Play p = Play.Rich())
+		{
+			p.master.AddEnchantMaterial(p.master.GetEnchantMaterialByName("Yellow Orb"), 2);
+			p.Do("tap Wand > Craft");
+			p.Forge();
+			p.Do("tap Wand > Modify", "tap Enchant", "tap Rock Slide > Craft");
+			for (int i = 0; i < 5; i++) p.Trace();
+			p.Do("tap Wand > Modify", "tap Enchant", "tap Rock Slide > Craft");
+			for (int i = 0; i < 5; i++) p.Do("press 100 100", "move 400 100", "move 700 100", "release");
+			List<Enchant> enchants = p.master.weaponSlot.enchants;
+			Assert.True(enchants[1].power < enchants[0].power / 2);
+		}
+	}
+
+	[Fact]
+	public void ATraceDrawnBackwardIsGradedUpToTheLinesFirstPoint()
+	{
+		using (Play p = Play.Rich())
+		{
+			p.Do("tap Wand > Craft");
+			p.Forge();
+			p.Do("tap Wand > Modify", "tap Enchant", "tap Rock Slide > Craft");
+			List<Vector2> path = p.Squiggle();
+			path.Reverse();
+			// the last stroke turns away from the line's first point instead of ending on it
+			Vector2 second = path[path.Count - 2];
+			path[path.Count - 1] = second + (second - path[path.Count - 1]);
+			p.Draw(path);
+			Assert.DoesNotContain(p.ui.fadeMessageBox.messageText.text, new[] { "Perfect!", "Great!" });
+		}
+	}
+
+	[Fact]
+	public void AListRebuiltWhileAnItemIsEquippedStillOffersToUnequipIt()
+	{
+		using (Play p = Play.Rich())
+		{
+			p.Do("tap FI", "tap Short Sword > Equip", "tap Recipes", "tap Dagger > Craft");
+			p.Forge();
+			p.Do("tap FI");
+			Assert.Contains("[Unequip]", p.host.Show());
+		}
+	}
+
+	[Fact]
+	public void UnequippingAWeaponWhileItsEnchantCoolsDownLeavesTheClockRunning()
+	{
+		using (Play p = Play.Skipped())
+		{
+			p.Do("tap F", "tap FI", "tap Short Sword > Equip", "tap B", "tap Stage 1", "tap Spell", "tap Back");
+			p.Do("tap F", "tap FI", "tap Short Sword > Unequip");
+			p.master.AddHP(-50, false);
+			double health = p.master.health.currentAmount;
+			p.Do("wait 18");
+			Assert.Equal(health + 10, p.master.health.currentAmount, 4);
 		}
 	}
 

@@ -73,25 +73,36 @@ public class Play : IDisposable
 	/// <summary>Traces the squiggle shown, from its first point to its last.</summary>
 	public void Trace()
 	{
+		Draw(Squiggle());
+	}
+
+	/// <summary>The points of the squiggle shown, on the screen.</summary>
+	public List<Vector2> Squiggle()
+	{
 		RectTransform area = master.enchantRect;
+		Vector2 origin = area.position, end = Vector2.zero;
 		List<Vector2> points = new List<Vector2>();
-		Vector2 end = Vector2.zero;
 		foreach (Image segment in area.gameObject.GetComponentsInChildren<Image>())
 		{
 			if (segment.name != "segment(Clone)" || segment.color.r != master.enchantLine.color.r) continue;
 			RectTransform rt = segment.rectTransform;
 			float angle = rt.rotation.z / Mathf.Rad2Deg;
-			points.Add(rt.anchoredPosition);
-			end = rt.anchoredPosition + new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle)) * rt.sizeDelta.x;
+			points.Add(origin + rt.anchoredPosition);
+			end = origin + rt.anchoredPosition + new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle)) * rt.sizeDelta.x;
 		}
 		points.Add(end);
-		Vector2 origin = area.position;
-		Do("press " + Xy(origin + points[0]));
-		for (int i = 1; i < points.Count; i++)
+		return points;
+	}
+
+	/// <summary>Presses at the path's first point, moves along it in short steps and releases.</summary>
+	public void Draw(List<Vector2> path)
+	{
+		Do("press " + Xy(path[0]));
+		for (int i = 1; i < path.Count; i++)
 		{
-			Vector2 from = points[i - 1], to = points[i];
+			Vector2 from = path[i - 1], to = path[i];
 			int steps = Mathf.CeilToInt(Vector2.Distance(from, to) / 5);
-			for (int s = 1; s <= steps; s++) Do("move " + Xy(origin + from + (to - from) * ((float)s / steps)));
+			for (int s = 1; s <= steps; s++) Do("move " + Xy(from + (to - from) * ((float)s / steps)));
 		}
 		Do("release");
 	}

@@ -68,8 +68,11 @@ public class ShopTests
 
 			p.Do("tap +10 Equipment Stone > Buy", "tap SI", "tap Materials", "tap +10 Equipment Stone > Use", "tap OK");
 			Assert.Equal("Are you sure? This can only be used once.", p.ui.notificationBox.mainText.text);
+			double fireStorm = p.master.weaponInventory[0].enchants[0].power;
 			p.Do("tap Yes");
 			Assert.Equal(10, p.master.weaponInventory[0].level);
+			// four levels from +6, each adding 15% of the enchant's base power
+			Assert.Equal(fireStorm + 4 * 0.15 * p.master.weaponInventory[0].enchants[0].basePower, p.master.weaponInventory[0].enchants[0].power, 3);
 			Assert.Equal("Good Short Sword has reached maximum potential!", p.ui.fadeMessageBox.messageText.text);
 			Assert.Empty(p.master.materialInventory);
 		}
