@@ -27,7 +27,9 @@ public class Host
 			case "tap": output = Tap(argument); break;
 			case "select":
 				int space = argument.LastIndexOf(' ');
-				Find(argument.Substring(0, space))[0].GetComponent<Dropdown>().value = int.Parse(argument.Substring(space + 1));
+				List<GameObject> dropdowns = Find(argument.Substring(0, space));
+				if (dropdowns.Count == 0) output = "nothing to select: " + argument.Substring(0, space);
+				else dropdowns[0].GetComponent<Dropdown>().value = int.Parse(argument.Substring(space + 1));
 				break;
 			case "press": output = Press(argument); break;
 			case "move": Input.mousePosition = Point(argument); break;
@@ -68,6 +70,7 @@ public class Host
 		{
 			if (c is Text && c.transform.parent.GetComponent<Button>() == null) screen.AppendLine(c.name + ": " + ((Text)c).text.Replace("\n", " "));
 			if (c is Slider) screen.AppendLine(c.name + ": " + ((Slider)c).value.ToString("0.00"));
+			if (c is Dropdown) screen.AppendLine(c.name + ": " + Options((Dropdown)c));
 			if (c is Image && filledImages.Contains(c.name)) screen.AppendLine(c.name + ": " + ((Image)c).fillAmount.ToString("0.00"));
 			if (c is Button && ((Button)c).interactable) buttons.Add("[" + Label((Button)c) + "]");
 		}
@@ -82,7 +85,7 @@ public class Host
 		{
 			if (!b.interactable || (Label(b) != label && b.name != label)) continue;
 			if (parts.Length == 2 && !RowHolds(b.transform.parent, parts[0])) continue;
-			b.onClick.Invoke();
+			Safely(b.onClick.Invoke);
 			return string.Empty;
 		}
 		return "no button to tap: " + argument;
@@ -111,13 +114,28 @@ public class Host
 
 	static void Pointer(GameObject go, int which)
 	{
-		if (go != null && Scenes.pointerActions.ContainsKey(go)) Scenes.pointerActions[go][which]();
+		if (go != null && Scenes.pointerActions.ContainsKey(go)) Safely(Scenes.pointerActions[go][which]);
+	}
+
+	/// <summary>As Unity's event system does, an exception in the player's action is logged and the game goes on.</summary>
+	static void Safely(UnityAction action)
+	{
+		try { action(); }
+		catch (Exception e) { Debug.LogError(e); }
 	}
 
 	static Vector3 Point(string argument)
 	{
 		string[] xy = argument.Split(' ');
 		return new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture));
+	}
+
+	/// <summary>The dropdown's options, the chosen one marked with a star.</summary>
+	static string Options(Dropdown d)
+	{
+		List<string> options = new List<string>();
+		for (int i = 0; i < d.options.Count; i++) options.Add((i == d.value ? "*" : string.Empty) + d.options[i].text);
+		return string.Join(", ", options);
 	}
 
 	static string Label(Button b)

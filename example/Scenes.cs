@@ -366,6 +366,7 @@ public static class Scenes
 		{
 			ui.ClickMainButton(page);
 			ui.minePanel.SetActive(page == "min");
+			ui.stagePicker.SetActive(page == "bat");
 			foreach (string state in tutorialStates)
 			{
 				master.ProgressTutorialOnState(state);

@@ -49,7 +49,7 @@ namespace UnityEngine
 	public static class Application
 	{
 		/// <summary>The save folder; a test may point it elsewhere.</summary>
-		public static string persistentDataPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "unity-standin");
+		public static string persistentDataPath { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "unity-standin");
 
 		/// <summary>Ends the host's loop.</summary>
 		public static void Quit() { Engine.quitting = true; }

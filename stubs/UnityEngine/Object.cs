@@ -184,15 +184,18 @@ namespace UnityEngine
 
 		public Rect rect { get { return new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y); } }
 
-		/// <summary>Bottom-left, top-left, top-right, bottom-right.</summary>
+		/// <summary>Bottom-left, top-left, top-right, bottom-right, turned by the rotation about the pivot.</summary>
 		public void GetWorldCorners(Vector3[] corners)
 		{
 			Vector2 p = position;
 			Rect r = rect;
-			corners[0] = p + new Vector2(r.xMin, r.yMin);
-			corners[1] = p + new Vector2(r.xMin, r.yMax);
-			corners[2] = p + new Vector2(r.xMax, r.yMax);
-			corners[3] = p + new Vector2(r.xMax, r.yMin);
+			double angle = rotation.z / Mathf.Rad2Deg;
+			float cos = (float)Math.Cos(angle), sin = (float)Math.Sin(angle);
+			Vector2[] unturned = { new Vector2(r.xMin, r.yMin), new Vector2(r.xMin, r.yMax), new Vector2(r.xMax, r.yMax), new Vector2(r.xMax, r.yMin) };
+			for (int i = 0; i < 4; i++)
+			{
+				corners[i] = p + new Vector2(unturned[i].x * cos - unturned[i].y * sin, unturned[i].x * sin + unturned[i].y * cos);
+			}
 		}
 	}
 

@@ -41,7 +41,10 @@ namespace UnityEngine.UI
 	{
 		public Sprite sprite;
 		public Color color = new Color(1, 1, 1, 1);
-		public float fillAmount = 1;
+		float fill = 1;
+
+		/// <summary>Kept between 0 and 1, as Unity does.</summary>
+		public float fillAmount { get { return fill; } set { fill = Math.Max(0, Math.Min(value, 1)); } }
 
 		public RectTransform rectTransform { get { return (RectTransform)transform; } }
 	}
@@ -65,7 +68,14 @@ namespace UnityEngine.UI
 	public class Dropdown : Behaviour
 	{
 		public List<OptionData> options = new List<OptionData>();
-		public int value;
+		int chosen;
+
+		/// <summary>Kept within the options, as Unity does.</summary>
+		public int value
+		{
+			get { return chosen; }
+			set { if (options.Count > 0) chosen = Math.Max(0, Math.Min(value, options.Count - 1)); }
+		}
 
 		/// <summary>Unity redraws the caption here; the stand-in draws nothing.</summary>
 		public void RefreshShownValue() { }
