@@ -3278,8 +3278,8 @@ public class Master : MonoBehaviour
         }
 
         double basePower = currentEnchant.basePower * Math.Pow(2, w.craftLevel) * accuracy;
-        // Example: enchant base 2 at craft level 3 with full accuracy gives 16. At level 2 with quality 1 that
-        // becomes 16 * 1.3 = 20.8.
+        // Example: enchant base 2 at craft level 3 with full accuracy gives 16. At level 2 with
+        // quality 1 that becomes 16 * 1.3 = 20.8.
         double power = basePower * ((1 + w.level * 0.15f) * w.qualityMultiplier);
 
         if (basePower < 1)
