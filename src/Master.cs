@@ -976,11 +976,11 @@ public class Master : MonoBehaviour
                 {
                     enchant.timeSinceLast = enchant.cooldown;
                     // When a cooldown finishes the enchant leaves the list, and with auto attack
-                    // on during battle it is recast at once.
+                    // on during battle it is recast at once if its weapon is still equipped.
                     enchantsCoolingDown.RemoveAt(i);
                     i--;
 
-                    if(inBattle && autoAttack)
+                    if(inBattle && autoAttack && weaponSlot.enchants.Contains(enchant))
                     {
                         UseEnchant(weaponSlot.enchants.IndexOf(enchant));
                     }
@@ -3775,6 +3775,9 @@ public class Master : MonoBehaviour
                 utilityInventory[i].image = GetBaseUtilityByName(utilityInventory[i].baseItem).image;
             }
 
+            // A primary load that failed may have filled these already, before this backup load.
+            potionInventory.Clear();
+            materialInventory.Clear();
             var potionKeys = loadedPotions.Keys.ToList<Potion>();
             for (int i = 0; i < potionKeys.Count; i++)
             {

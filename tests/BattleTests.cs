@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Xunit;
 
 public class BattleTests
@@ -66,6 +67,25 @@ public class BattleTests
 			p.Do("tap Back");
 			Assert.False(p.master.inBattle);
 			Assert.Contains("[Stage 2]", p.host.Show());
+		}
+	}
+
+	[Fact]
+	public void AnEnchantOfAWeaponPutAwayIsNotRecastWhenItsCooldownEndsInAnotherBattle()
+	{
+		using (Play p = Play.Rich())
+		{
+			p.Do("tap Recipes", "tap Dagger > Craft");
+			p.Forge();
+			p.Do("tap FI", "tap Short Sword > Equip", "tap B", "tap Stage 1", "tap Spell", "tap Back");
+			p.Do("tap F", "tap Dagger > Equip", "tap B", "tap Stage 1", "tap auto");
+			TextWriter console = Console.Out;
+			StringWriter log = new StringWriter();
+			Console.SetOut(log);
+			try { p.Do("wait 6"); }
+			finally { Console.SetOut(console); }
+			Assert.DoesNotContain("Error", log.ToString());
+			Assert.Equal(5, p.master.weaponInventory[0].enchants[0].timeSinceLast);
 		}
 	}
 

@@ -102,6 +102,18 @@ public class SaveTests
 			Assert.False(loaded.master.inTutorial);
 			Assert.Single(loaded.master.weaponInventory);
 		}
+		using (Play p = Play.Skipped())
+		{
+			// the primary fails on a material it no longer knows, after its potions were taken in
+			p.master.AddGold(1e4);
+			p.Do("tap S", "tap Small Health Potion > Buy", "tap Materials", "tap Fire Stone > Buy", "tap Save");
+			File.WriteAllText(SaveFile(p), File.ReadAllText(SaveFile(p)).Replace("<name>Fire Stone</name>", "<name>Lost Stone</name>"));
+
+			Play loaded = new Play(p.saveFolder);
+			Assert.False(loaded.master.clock.suspend);
+			Assert.Equal(1, loaded.master.potionInventory.Single().Value);
+			Assert.True(File.Exists(BackupFile(p)));
+		}
 	}
 
 	[Fact]
