@@ -318,7 +318,7 @@ public class UI : MonoBehaviour
 
     public void DamageText(string text)
     {
-        GameObject go = Instantiate(damageTextFab, BG) as GameObject;
+        GameObject go = Instantiate(damageTextFab, BG);
         FadeOrangizer f = go.GetComponent<FadeOrangizer>();
         f.messageText.text = text;
         f.group.alpha = 1;
@@ -432,7 +432,7 @@ public class UI : MonoBehaviour
             // Copied into a loop-local so each button's listener keeps its own stage number.
             // Capturing stageFabCount would make every button use its final value.
             int actualStage = stageFabCount + 1;
-            GameObject go = Instantiate(stageFab, stagesContent) as GameObject;
+            GameObject go = Instantiate(stageFab, stagesContent);
             Text t = go.GetComponentInChildren<Text>();
             RectTransform rt = go.GetComponent<RectTransform>();
             rt.sizeDelta = stageButtonSize;
@@ -477,7 +477,7 @@ public class UI : MonoBehaviour
         for (int i = 0; i < master.basePotionList.Count; i++)
         {
             WeaponCrafter.Potion currentPotion = master.basePotionList[i];
-            GameObject go = Instantiate(shopEntryFab, buyPotionsContent) as GameObject;
+            GameObject go = Instantiate(shopEntryFab, buyPotionsContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -498,7 +498,7 @@ public class UI : MonoBehaviour
             float reqSize = inv.reqRect.rect.size.y / 1.2f;
             float reqWidth = inv.reqRect.rect.size.x / 2;
 
-            GameObject goCost = Instantiate(moneyReqFab, inv.reqRect) as GameObject;
+            GameObject goCost = Instantiate(moneyReqFab, inv.reqRect);
             OreInventoryEntry invCost = goCost.GetComponent<OreInventoryEntry>();
             RectTransform rtReq = goCost.GetComponent<RectTransform>();
 
@@ -522,7 +522,7 @@ public class UI : MonoBehaviour
             // still use the list index.
             if (!currentMaterial.isIAP)
             {
-                GameObject go = Instantiate(shopEntryFab, buyMaterialsContent) as GameObject;
+                GameObject go = Instantiate(shopEntryFab, buyMaterialsContent);
                 EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
                 RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -541,7 +541,7 @@ public class UI : MonoBehaviour
                 float reqSize = inv.reqRect.rect.size.y / 1.2f;
                 float reqWidth = inv.reqRect.rect.size.x / 2;
 
-                GameObject goCost = Instantiate(moneyReqFab, inv.reqRect) as GameObject;
+                GameObject goCost = Instantiate(moneyReqFab, inv.reqRect);
                 OreInventoryEntry invCost = goCost.GetComponent<OreInventoryEntry>();
                 RectTransform rtReq = goCost.GetComponent<RectTransform>();
 
@@ -562,7 +562,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.InAppPurchase currentIAP = master.baseIAPList[i];
 
-            GameObject go = Instantiate(iapEntryFab, cashShopContent) as GameObject;
+            GameObject go = Instantiate(iapEntryFab, cashShopContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
             IAPButton iap = inv.equipButton.gameObject.GetComponent<IAPButton>();
@@ -623,7 +623,7 @@ public class UI : MonoBehaviour
         for (int i = 0; i < master.oreList.Count; i++)
         {
             WeaponCrafter.Ore currentOre = master.oreList[i];
-            GameObject go = Instantiate(oreFab, oreContent) as GameObject;
+            GameObject go = Instantiate(oreFab, oreContent);
             OreEntry oreEntry = go.GetComponent<OreEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
             
@@ -653,7 +653,7 @@ public class UI : MonoBehaviour
             oreEntries.Add(currentOre, oreEntry);
 
             // inventory stuff
-            GameObject goInv = Instantiate(oreInvFab, oreInvContent) as GameObject;
+            GameObject goInv = Instantiate(oreInvFab, oreInvContent);
             OreInventoryEntry oreInvEntry = goInv.GetComponent<OreInventoryEntry>();
             RectTransform rtInv = goInv.GetComponent<RectTransform>();
 
@@ -700,7 +700,7 @@ public class UI : MonoBehaviour
             WeaponCrafter.EnchantMaterial currentEnchant = master.enchantMaterialList[i];
 
             // inventory stuff
-            GameObject goInv = Instantiate(oreInvFab, enchantInvContent) as GameObject;
+            GameObject goInv = Instantiate(oreInvFab, enchantInvContent);
             OreInventoryEntry oreInvEntry = goInv.GetComponent<OreInventoryEntry>();
             RectTransform rtInv = goInv.GetComponent<RectTransform>();
 
@@ -761,7 +761,7 @@ public class UI : MonoBehaviour
 
             if (currentEnchant.type == enchantType)
             {
-                GameObject go = Instantiate(recipeEntryFab, enchantContent) as GameObject;
+                GameObject go = Instantiate(recipeEntryFab, enchantContent);
                 RecipeEntry recipeEntry = go.GetComponent<RecipeEntry>();
                 RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -797,7 +797,7 @@ public class UI : MonoBehaviour
                         isSoul = true;
                     }
 
-                    GameObject goReq = Instantiate(oreInvFab, recipeEntry.reqRect) as GameObject;
+                    GameObject goReq = Instantiate(oreInvFab, recipeEntry.reqRect);
                     OreInventoryEntry matReq = goReq.GetComponent<OreInventoryEntry>();
                     RectTransform rtReq = goReq.GetComponent<RectTransform>();
 
@@ -855,7 +855,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.Weapon currentWeapon = master.baseWeaponList[i];
 
-            GameObject go = Instantiate(recipeEntryFab, weaponsRecipeContent) as GameObject;
+            GameObject go = Instantiate(recipeEntryFab, weaponsRecipeContent);
             RecipeEntry recipeEntry = go.GetComponent<RecipeEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -876,7 +876,7 @@ public class UI : MonoBehaviour
 
 
             // coal
-            GameObject goOre = Instantiate(oreInvFab, recipeEntry.reqRect) as GameObject;
+            GameObject goOre = Instantiate(oreInvFab, recipeEntry.reqRect);
             OreInventoryEntry oreReq = goOre.GetComponent<OreInventoryEntry>();
             RectTransform rtReq = goOre.GetComponent<RectTransform>();
 
@@ -888,7 +888,7 @@ public class UI : MonoBehaviour
             oreReq.amountText.text = Math.Ceiling(recipeAmount * 1.5).MakeString();
 
             // tin
-            GameObject goOreTwo = Instantiate(oreInvFab, recipeEntry.reqRect) as GameObject;
+            GameObject goOreTwo = Instantiate(oreInvFab, recipeEntry.reqRect);
             OreInventoryEntry oreReqTwo = goOreTwo.GetComponent<OreInventoryEntry>();
             RectTransform rtReqTwo = goOreTwo.GetComponent<RectTransform>();
 
@@ -906,7 +906,7 @@ public class UI : MonoBehaviour
             // -10.
             double recipePrice = master.GetCraftGoldCost(master.level, -10);
 
-            GameObject goCost = Instantiate(moneyReqFab, recipeEntry.reqRect) as GameObject;
+            GameObject goCost = Instantiate(moneyReqFab, recipeEntry.reqRect);
             OreInventoryEntry inv = goCost.GetComponent<OreInventoryEntry>();
             RectTransform rt2 = goCost.GetComponent<RectTransform>();
 
@@ -926,7 +926,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.Armor currentArmor = master.baseArmorList[i];
 
-            GameObject go = Instantiate(recipeEntryFab, armorRecipeContent) as GameObject;
+            GameObject go = Instantiate(recipeEntryFab, armorRecipeContent);
             RecipeEntry recipeEntry = go.GetComponent<RecipeEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -944,7 +944,7 @@ public class UI : MonoBehaviour
             float reqSize = recipeEntry.reqRect.rect.size.y / 1.2f;
 
             // coal
-            GameObject goOre = Instantiate(oreInvFab, recipeEntry.reqRect) as GameObject;
+            GameObject goOre = Instantiate(oreInvFab, recipeEntry.reqRect);
             OreInventoryEntry oreReq = goOre.GetComponent<OreInventoryEntry>();
             RectTransform rtReq = goOre.GetComponent<RectTransform>();
 
@@ -956,7 +956,7 @@ public class UI : MonoBehaviour
             oreReq.amountText.text = Math.Ceiling(recipeAmount * 1.5).MakeString();
 
             // tin
-            GameObject goOreTwo = Instantiate(oreInvFab, recipeEntry.reqRect) as GameObject;
+            GameObject goOreTwo = Instantiate(oreInvFab, recipeEntry.reqRect);
             OreInventoryEntry oreReqTwo = goOreTwo.GetComponent<OreInventoryEntry>();
             RectTransform rtReqTwo = goOreTwo.GetComponent<RectTransform>();
 
@@ -972,7 +972,7 @@ public class UI : MonoBehaviour
 
             double recipePrice = master.GetCraftGoldCost(master.level, -10);
 
-            GameObject goCost = Instantiate(moneyReqFab, recipeEntry.reqRect) as GameObject;
+            GameObject goCost = Instantiate(moneyReqFab, recipeEntry.reqRect);
             OreInventoryEntry inv = goCost.GetComponent<OreInventoryEntry>();
             RectTransform rt2 = goCost.GetComponent<RectTransform>();
 
@@ -991,7 +991,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.Utility currentUtility = master.baseUtilityList[i];
 
-            GameObject go = Instantiate(recipeEntryFab, utilityRecipeContent) as GameObject;
+            GameObject go = Instantiate(recipeEntryFab, utilityRecipeContent);
             RecipeEntry recipeEntry = go.GetComponent<RecipeEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1024,7 +1024,7 @@ public class UI : MonoBehaviour
             float reqSize = recipeEntry.reqRect.rect.size.y / 1.2f;
 
             // coal
-            GameObject goOre = Instantiate(oreInvFab, recipeEntry.reqRect) as GameObject;
+            GameObject goOre = Instantiate(oreInvFab, recipeEntry.reqRect);
             OreInventoryEntry oreReq = goOre.GetComponent<OreInventoryEntry>();
             RectTransform rtReq = goOre.GetComponent<RectTransform>();
 
@@ -1036,7 +1036,7 @@ public class UI : MonoBehaviour
             oreReq.amountText.text = Math.Ceiling(recipeAmount * 1.5).MakeString();
 
             // tin
-            GameObject goOreTwo = Instantiate(oreInvFab, recipeEntry.reqRect) as GameObject;
+            GameObject goOreTwo = Instantiate(oreInvFab, recipeEntry.reqRect);
             OreInventoryEntry oreReqTwo = goOreTwo.GetComponent<OreInventoryEntry>();
             RectTransform rtReqTwo = goOreTwo.GetComponent<RectTransform>();
 
@@ -1052,7 +1052,7 @@ public class UI : MonoBehaviour
 
             double recipePrice = master.GetCraftGoldCost(master.level, -10);
 
-            GameObject goCost = Instantiate(moneyReqFab, recipeEntry.reqRect) as GameObject;
+            GameObject goCost = Instantiate(moneyReqFab, recipeEntry.reqRect);
             OreInventoryEntry inv = goCost.GetComponent<OreInventoryEntry>();
             RectTransform rt2 = goCost.GetComponent<RectTransform>();
 
@@ -1091,7 +1091,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.Potion currentPotion = keys[i];
 
-            GameObject go = Instantiate(itemInvFab, potionInvContent) as GameObject;
+            GameObject go = Instantiate(itemInvFab, potionInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1116,7 +1116,7 @@ public class UI : MonoBehaviour
             // placeholder instead of collapsing to zero.
             potionInvContent.sizeDelta = new Vector2(potionInvContent.sizeDelta.x, itemInvHeight);
 
-            GameObject go = Instantiate(emptySlotFab, potionInvContent) as GameObject;
+            GameObject go = Instantiate(emptySlotFab, potionInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1162,7 +1162,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.Material currentMaterial = keys[i];
 
-            GameObject go = Instantiate(itemInvFab, materialInvContent) as GameObject;
+            GameObject go = Instantiate(itemInvFab, materialInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1193,7 +1193,7 @@ public class UI : MonoBehaviour
         {
             materialInvContent.sizeDelta = new Vector2(materialInvContent.sizeDelta.x, itemInvHeight);
 
-            GameObject go = Instantiate(emptySlotFab, materialInvContent) as GameObject;
+            GameObject go = Instantiate(emptySlotFab, materialInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1253,7 +1253,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.Weapon currentWeapon = master.weaponInventory[i];
             
-            GameObject go = Instantiate(inventoryEquipmentFab, weaponsInvContent) as GameObject;
+            GameObject go = Instantiate(inventoryEquipmentFab, weaponsInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1272,7 +1272,7 @@ public class UI : MonoBehaviour
                     // and two enchants with the same name show a single thumbnail.
                     if (!inv.enchantsDrawn.Contains(currentEnchant.name))
                     {
-                        GameObject goTwo = Instantiate(enchantThumbPrefab, inv.image.rectTransform) as GameObject;
+                        GameObject goTwo = Instantiate(enchantThumbPrefab, inv.image.rectTransform);
                         Image enchantThumb = goTwo.GetComponent<Image>();
                         RectTransform rt2 = goTwo.GetComponent<RectTransform>();
 
@@ -1327,7 +1327,7 @@ public class UI : MonoBehaviour
         {
             weaponsInvContent.sizeDelta = new Vector2(weaponsInvContent.sizeDelta.x, (equipmentEntryHeight));
 
-            GameObject go = Instantiate(emptySlotFab, weaponsInvContent) as GameObject;
+            GameObject go = Instantiate(emptySlotFab, weaponsInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1397,7 +1397,7 @@ public class UI : MonoBehaviour
 
                 if (!inv.enchantsDrawn.Contains(currentEnchant.name))
                 {
-                    GameObject go = Instantiate(enchantThumbPrefab, inv.image.rectTransform) as GameObject;
+                    GameObject go = Instantiate(enchantThumbPrefab, inv.image.rectTransform);
                     Image enchantThumb = go.GetComponent<Image>();
                     RectTransform rt2 = go.GetComponent<RectTransform>();
 
@@ -1430,7 +1430,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.Armor currentArmor = master.armorInventory[i];
 
-            GameObject go = Instantiate(inventoryEquipmentFab, armorInvContent) as GameObject;
+            GameObject go = Instantiate(inventoryEquipmentFab, armorInvContent);
 
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
@@ -1460,7 +1460,7 @@ public class UI : MonoBehaviour
         {
             armorInvContent.sizeDelta = new Vector2(armorInvContent.sizeDelta.x, (equipmentEntryHeight));
             
-            GameObject go = Instantiate(emptySlotFab, armorInvContent) as GameObject;
+            GameObject go = Instantiate(emptySlotFab, armorInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1503,7 +1503,7 @@ public class UI : MonoBehaviour
         {
             WeaponCrafter.Utility currentUtility = master.utilityInventory[i];
 
-            GameObject go = Instantiate(inventoryEquipmentFab, utilityInvContent) as GameObject;
+            GameObject go = Instantiate(inventoryEquipmentFab, utilityInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1555,7 +1555,7 @@ public class UI : MonoBehaviour
         {
             utilityInvContent.sizeDelta = new Vector2(utilityInvContent.sizeDelta.x, (equipmentEntryHeight));
 
-            GameObject go = Instantiate(emptySlotFab, utilityInvContent) as GameObject;
+            GameObject go = Instantiate(emptySlotFab, utilityInvContent);
             EquipmentInvEntry inv = go.GetComponent<EquipmentInvEntry>();
             RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1635,7 +1635,7 @@ public class UI : MonoBehaviour
         float reqSize = equipmentActionBox.upgradeReq.rect.size.y / 1.2f;
         float reqWidth = equipmentActionBox.upgradeReq.rect.size.x / 2;
 
-        GameObject go = Instantiate(oreInvFab, equipmentActionBox.upgradeReq) as GameObject;
+        GameObject go = Instantiate(oreInvFab, equipmentActionBox.upgradeReq);
         OreInventoryEntry oreReq = go.GetComponent<OreInventoryEntry>();
         RectTransform rt = go.GetComponent<RectTransform>();
 
@@ -1646,7 +1646,7 @@ public class UI : MonoBehaviour
         oreReq.thumb.sprite = one.thumbnailImage;
         oreReq.amountText.text = reqAmountOne.MakeString();
 
-        GameObject goTwo = Instantiate(oreInvFab, equipmentActionBox.upgradeReq) as GameObject;
+        GameObject goTwo = Instantiate(oreInvFab, equipmentActionBox.upgradeReq);
         OreInventoryEntry oreReqTwo = goTwo.GetComponent<OreInventoryEntry>();
         RectTransform rtReqTwo = goTwo.GetComponent<RectTransform>();
 
@@ -1659,7 +1659,7 @@ public class UI : MonoBehaviour
 
         double recipePrice = master.GetCraftGoldCost(equipment.craftLevel, equipment.level);
 
-        GameObject goMoney = Instantiate(moneyReqFab, equipmentActionBox.upgradeReq) as GameObject;
+        GameObject goMoney = Instantiate(moneyReqFab, equipmentActionBox.upgradeReq);
         OreInventoryEntry inv = goMoney.GetComponent<OreInventoryEntry>();
         RectTransform rtMoney = goMoney.GetComponent<RectTransform>();
 
@@ -2205,7 +2205,7 @@ public class UI : MonoBehaviour
         if (currentOreGameHitMarker == null)
         {
             // Parented to the slider's first child so its anchors share the handle's frame.
-            currentOreGameHitMarker = Instantiate(oreGameHitMarker, oreGameSlider.transform.GetChild(0).transform) as GameObject;
+            currentOreGameHitMarker = Instantiate(oreGameHitMarker, oreGameSlider.transform.GetChild(0).transform);
             RectTransform rtIGHM = currentOreGameHitMarker.GetComponent<RectTransform>();
 
             rtIGHM.anchorMin = oreGameSliderHandle.anchorMin;
@@ -2689,7 +2689,7 @@ public class UI : MonoBehaviour
                 {
                     WeaponCrafter.Enchant e = w.enchants[k];
 
-                    GameObject go = Instantiate(enchantButtonPrefab, battlePanel.transform) as GameObject;
+                    GameObject go = Instantiate(enchantButtonPrefab, battlePanel.transform);
                     SpecialAttackOrganizer sao = go.GetComponent<SpecialAttackOrganizer>();
                     RectTransform rt = go.GetComponent<RectTransform>();
 
