@@ -461,14 +461,12 @@ public class Master : MonoBehaviour
 
         ModifyEquipmentQuality(w, 1, 0.6f);
 
-        Enchant finalEnchant = GetBaseEnchantByName("Fire Storm");
-        currentEnchant = finalEnchant;
+        currentEnchant = GetBaseEnchantByName("Fire Storm");
         // An enchant total of 18 gives GetFinalEnchant an accuracy of 1. currentEnchant is cleared
         // again once the sword is built.
         currentEnchantTotal = 18;
 
-        Enchant fe = GetFinalEnchant(w);
-        w.enchants.Add(fe);
+        w.enchants.Add(GetFinalEnchant(w));
 
         for (int i = (int)w.level; i < 6; i++)
         {
@@ -2409,8 +2407,7 @@ public class Master : MonoBehaviour
         }
         else
         {
-            double gold = GetGoldRewardForStage(currentBattleStage);
-            AddGold(gold * currentBattleLootModifier);
+            AddGold(GetGoldRewardForStage(currentBattleStage) * currentBattleLootModifier);
             // Exp is awarded only at stages at or above the player's level.
             if (currentBattleStage >= level)
             {
@@ -3006,11 +3003,9 @@ public class Master : MonoBehaviour
         // forward or backward.
         int firstPointIndex = firstPointClosestToStart ? 0 : currentEnchantLinePoints.Length - 1;
         float previousClosestDistance = float.PositiveInfinity;
-        float hold = 0;
 
         for (int i = 0; i < userTracePoints.Count; i++)
         {
-            hold = previousClosestDistance;
             float dist = Vector2.Distance(userTracePoints[i], currentEnchantLinePoints[firstPointIndex]);
 
             // Each time the user's distance to the target point stops shrinking, the closest
@@ -3023,7 +3018,7 @@ public class Master : MonoBehaviour
                 }
                 else
                 {
-                    direct += hold;
+                    direct += previousClosestDistance;
 
                     firstPointIndex += firstPointClosestToStart ? 1 : -1;
                     previousClosestDistance = float.PositiveInfinity;
@@ -3069,7 +3064,7 @@ public class Master : MonoBehaviour
         // The error per point is multiplied by (1 + length mismatch)^2. Example: drawing twice the
         // template's length gives a factor of 4.
         float res = Mathf.Abs((userLine.sumOfLength / enchantLine.sumOfLength) - 1);
-        return (direct / (float)currentEnchantLinePoints.Length) * (Mathf.Pow(1 + res, 2));
+        return (direct / currentEnchantLinePoints.Length) * (Mathf.Pow(1 + res, 2));
     }
 
     private bool FirstPointIsStart()

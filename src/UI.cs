@@ -1137,7 +1137,6 @@ public class UI : MonoBehaviour
         // The potion must already have an entry from RefreshPotions, or the lookup throws
         // KeyNotFoundException. The same applies to each RefreshSpecific method.
         EquipmentInvEntry inv = potionInvEntries[potion];
-        RectTransform rt = inv.gameObject.GetComponent<RectTransform>();
 
         inv.nameText.text = potion.name + " x" + master.potionInventory[potion];
     }
@@ -1212,7 +1211,6 @@ public class UI : MonoBehaviour
     public void RefreshSpecificMaterial(WeaponCrafter.Material material)
     {
         EquipmentInvEntry inv = materialInvEntries[material];
-        RectTransform rt = inv.gameObject.GetComponent<RectTransform>();
 
         inv.nameText.text = material.name + " x" + master.materialInventory[material];
     }
@@ -1346,7 +1344,6 @@ public class UI : MonoBehaviour
     public void RefreshSpecificWeaponTextOnly(WeaponCrafter.Weapon weapon)
     {
         EquipmentInvEntry inv = weaponInvEntries[weapon];
-        RectTransform rt = inv.gameObject.GetComponent<RectTransform>();
 
         inv.nameText.text = weapon.name + " +" + weapon.level;
         double pen = -master.GetEnchantPenaltyDueToArmor(weapon);
@@ -1369,7 +1366,6 @@ public class UI : MonoBehaviour
     public void RefreshSpecificWeapon(WeaponCrafter.Weapon weapon)
     {
         EquipmentInvEntry inv = weaponInvEntries[weapon];
-        RectTransform rt = inv.gameObject.GetComponent<RectTransform>();
 
         inv.nameText.text = weapon.name + " +" + weapon.level;
         double pen = -master.GetEnchantPenaltyDueToArmor(weapon);
@@ -1477,7 +1473,6 @@ public class UI : MonoBehaviour
     public void RefreshSpecificArmor(WeaponCrafter.Armor armor)
     {
         EquipmentInvEntry inv = armorInvEntries[armor];
-        RectTransform rt = inv.gameObject.GetComponent<RectTransform>();
 
         inv.nameText.text = armor.name + " +" + armor.level;
         inv.descriptionText.text = "Weight: " + armor.weight + "\nDefense: " + armor.defense.MakeString();
@@ -1572,7 +1567,6 @@ public class UI : MonoBehaviour
     public void RefreshSpecificUtility(WeaponCrafter.Utility utility)
     {
         EquipmentInvEntry inv = utilityInvEntries[utility];
-        RectTransform rt = inv.gameObject.GetComponent<RectTransform>();
 
         inv.nameText.text = utility.name + " +" + utility.level;
 
