@@ -1728,14 +1728,14 @@ public class Master : MonoBehaviour
 
             // A new craft costs ore at the player's level with upgrade level 0. An upgrade costs
             // ore at the item's craft level for the next level.
-            long i = upgrade ? (long)GetOreReqForEquipment(equipment.craftLevel, equipment.level + 1) : (long)GetOreReqForEquipment(level, 0);
+            long oreAmount = upgrade ? (long)GetOreReqForEquipment(equipment.craftLevel, equipment.level + 1) : (long)GetOreReqForEquipment(level, 0);
             // An upgrade level of -10 lowers the exponent, so a fresh craft costs less gold than
             // an upgrade at the same craft level.
             double cost = upgrade ? GetCraftGoldCost(equipment.craftLevel, equipment.level) : GetCraftGoldCost(level, -10);
 
-            if (other.amountOwned >= i)
+            if (other.amountOwned >= oreAmount)
             {
-                if (coal.amountOwned >= (long)Math.Ceiling(i * 1.5f))
+                if (coal.amountOwned >= (long)Math.Ceiling(oreAmount * 1.5f))
                 {
                     // Gold is taken first and refunded on the max-level check. The tutorial
                     // proceeds even without enough gold.
@@ -1750,8 +1750,8 @@ public class Master : MonoBehaviour
                             return;
                         }
 
-                        AddOre(coal, -(long)Math.Ceiling(i * 1.5f));
-                        AddOre(other, -i);
+                        AddOre(coal, -(long)Math.Ceiling(oreAmount * 1.5f));
+                        AddOre(other, -oreAmount);
 
                         ui.EnterForge();
 
@@ -3063,8 +3063,8 @@ public class Master : MonoBehaviour
 
         // The error per point is multiplied by (1 + length mismatch)^2. Example: drawing twice the
         // template's length gives a factor of 4.
-        float res = Mathf.Abs((userLine.sumOfLength / enchantLine.sumOfLength) - 1);
-        return (direct / currentEnchantLinePoints.Length) * (Mathf.Pow(1 + res, 2));
+        float lengthMismatch = Mathf.Abs((userLine.sumOfLength / enchantLine.sumOfLength) - 1);
+        return (direct / currentEnchantLinePoints.Length) * (Mathf.Pow(1 + lengthMismatch, 2));
     }
 
     private bool FirstPointIsStart()
@@ -3327,7 +3327,7 @@ public class Master : MonoBehaviour
     }
     #endregion
 
-    #region Damage Formula Helpers (Old) (Obsolete)
+    #region Damage Formula Helpers
 
     public double GetEnchantPenaltyDueToArmor(Weapon weaponToTest)
     {

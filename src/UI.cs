@@ -697,7 +697,7 @@ public class UI : MonoBehaviour
 
         for (int i = 0; i < master.enchantMaterialList.Count; i++)
         {
-            WeaponCrafter.EnchantMaterial currentEnchant = master.enchantMaterialList[i];
+            WeaponCrafter.EnchantMaterial currentMaterial = master.enchantMaterialList[i];
 
             // inventory stuff
             GameObject goInv = Instantiate(oreInvFab, enchantInvContent);
@@ -707,11 +707,11 @@ public class UI : MonoBehaviour
             rtInv.anchoredPosition = new Vector2(startX + (countX * xw), goUp ? yh / 2 : -yh / 2);
             rtInv.sizeDelta = new Vector2(xw, yh);
 
-            oreInvEntry.amountText.text = currentEnchant.amountOwned.MakeString();
-            oreInvEntry.thumb.sprite = currentEnchant.thumbNail;
+            oreInvEntry.amountText.text = currentMaterial.amountOwned.MakeString();
+            oreInvEntry.thumb.sprite = currentMaterial.thumbNail;
             oreInvEntry.lockImage.SetActive(false);
 
-            enchantInvEntries.Add(currentEnchant, oreInvEntry);
+            enchantInvEntries.Add(currentMaterial, oreInvEntry);
 
             // logic for row placement
             goUp = !goUp;
@@ -2200,21 +2200,21 @@ public class UI : MonoBehaviour
         {
             // Parented to the slider's first child so its anchors share the handle's frame.
             currentOreGameHitMarker = Instantiate(oreGameHitMarker, oreGameSlider.transform.GetChild(0).transform);
-            RectTransform rtIGHM = currentOreGameHitMarker.GetComponent<RectTransform>();
+            RectTransform rtHitMarker = currentOreGameHitMarker.GetComponent<RectTransform>();
 
-            rtIGHM.anchorMin = oreGameSliderHandle.anchorMin;
-            rtIGHM.anchorMax = oreGameSliderHandle.anchorMax;
+            rtHitMarker.anchorMin = oreGameSliderHandle.anchorMin;
+            rtHitMarker.anchorMax = oreGameSliderHandle.anchorMax;
 
-            rtIGHM.anchoredPosition = oreGameSliderHandle.anchoredPosition;
+            rtHitMarker.anchoredPosition = oreGameSliderHandle.anchoredPosition;
         }
         else
         {
-            RectTransform rtIGHM = currentOreGameHitMarker.GetComponent<RectTransform>();
+            RectTransform rtHitMarker = currentOreGameHitMarker.GetComponent<RectTransform>();
 
-            rtIGHM.anchorMin = oreGameSliderHandle.anchorMin;
-            rtIGHM.anchorMax = oreGameSliderHandle.anchorMax;
+            rtHitMarker.anchorMin = oreGameSliderHandle.anchorMin;
+            rtHitMarker.anchorMax = oreGameSliderHandle.anchorMax;
 
-            rtIGHM.anchoredPosition = oreGameSliderHandle.anchoredPosition;
+            rtHitMarker.anchoredPosition = oreGameSliderHandle.anchoredPosition;
 
         }
 
@@ -2886,7 +2886,7 @@ public class UI : MonoBehaviour
         Vector2 bottomRightCorner = RectTransformUtility.WorldToScreenPoint(Camera.main, worldCorners[3]);
 
         // Compute the center of the rect.
-        Vector2 left = (bottomLeftCorner + topRightCorner) * 0.5f;
+        Vector2 center = (bottomLeftCorner + topRightCorner) * 0.5f;
 
         // Get half lengths of the diagonals.
         float width = 0.5f * Vector2.Distance(bottomLeftCorner, topRightCorner);
@@ -2901,7 +2901,7 @@ public class UI : MonoBehaviour
         Vector2 vertUnit = (topLeftCorner - bottomRightCorner) / (2 * height);
 
         // Move origin to the center of the rectangle
-        Vector2 p = screenPoint - left;
+        Vector2 p = screenPoint - center;
 
         // Project vector rp to each unit vector
         float h = Mathf.Abs(Vector2.Dot(p, horzUnit));
